@@ -77,7 +77,7 @@ public class ReplayTests
     [InlineData(27, -1)]
     public void DecodeRejectsABadHeaderField(int offset, int value)
     {
-        var payload = Gunzip(ReplayCodec.Encode(new ReplayData { Header = { TrackHash = "", GameVersion = "", CarId = "" } }));
+        var payload = Gunzip(ReplayCodec.Encode(new ReplayData()));
         BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(offset), value);
 
         Assert.Throws<ReplayFormatException>(() => ReplayCodec.Decode(Gzip(payload)));
