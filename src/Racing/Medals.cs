@@ -39,9 +39,9 @@ public static class Medals
     public static long TimeFor(Medal medal, long authorTimeMs)
     {
         // Example: author 61,234 ms and Gold 105% gives 64,295, trimmed to 64,290 ms by dropping
-        // the last digit.
+        // the last digit. The Author threshold is the author time itself, so an exact match earns it.
         long raw = authorTimeMs * PercentOf(medal) / 100;
-        return raw - raw % 10;
+        return medal == Medal.Author ? raw : raw - raw % 10;
     }
 
     public static Medal For(long timeMs, long authorTimeMs)

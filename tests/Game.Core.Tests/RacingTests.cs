@@ -85,7 +85,7 @@ public class RacingTests
     [Theory]
     [InlineData(0, 61234, Medal.None)]
     [InlineData(64290, 0, Medal.None)]
-    [InlineData(61230, 61234, Medal.Author)]
+    [InlineData(61234, 61234, Medal.Author)]
     [InlineData(91850, 61234, Medal.Bronze)]
     [InlineData(91860, 61234, Medal.None)]
     public void MedalRules(long timeMs, long authorTimeMs, Medal expected)
