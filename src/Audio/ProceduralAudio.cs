@@ -7,7 +7,7 @@ public static class ProceduralAudio
     public const int SampleRate = 32000;
     private const double TwoPi = Math.PI * 2;
 
-    public static float[] EngineLoop(double seconds = 1.0, int cycles = 70)
+    public static float[] EngineLoop(double seconds = 1.0, int cycles = 72)
     {
         // Phase spans exactly cycles periods over the buffer, so the loop wraps without a click;
         // the half and quarter rate terms also complete whole periods only when cycles is a

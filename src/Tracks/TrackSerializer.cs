@@ -88,7 +88,7 @@ namespace Game.Core.Tracks
             {
                 return root.ToObject<TrackData>(JsonSerializer.Create(Settings));
             }
-            catch (JsonException e)
+            catch (Exception e) when (e is JsonException || e is OverflowException)
             {
                 throw new TrackFormatException("Track file has an invalid structure: " + e.Message, e);
             }
@@ -106,15 +106,17 @@ namespace Game.Core.Tracks
                 throw new TrackFormatException("Track file has no integer 'formatVersion'.");
             }
 
-            var version = token.Value<int>();
+            // Clamped so a version past the integer range is still reported as newer or invalid
+            // instead of overflowing; the messages show the number as written.
+            var version = (int)Math.Clamp((double)token, 0, 3);
             if (version > 2)
             {
-                throw new TrackFormatException($"Track format {version} is newer than this game supports (2).");
+                throw new TrackFormatException($"Track format {token} is newer than this game supports (2).");
             }
 
             if (version < 1)
             {
-                throw new TrackFormatException($"Invalid track format version {version}.");
+                throw new TrackFormatException($"Invalid track format version {token}.");
             }
 
             // Applying the migrations in order brings any supported version up to the
