@@ -157,17 +157,17 @@ public static class ProceduralAudio
             int[] chord = bars[bar];
             double barStart = bar * 4 * beat;
 
-            for (int at = 0; at < 8; at++)
+            for (int eighth = 0; eighth < 8; eighth++)
             {
                 AddTone(
-                    output, barStart + at * beat / 2.0, beat / 2.0 * 0.9,
+                    output, barStart + eighth * beat / 2.0, beat / 2.0 * 0.9,
                     MidiToHz(chord[0]), 0.34, 7.0, 0.6);
             }
-            for (int plucks = 0; plucks < 16; plucks++)
+            for (int sixteenth = 0; sixteenth < 16; sixteenth++)
             {
                 AddTone(
-                    output, barStart + plucks * beat / 4.0, beat / 4.0 * 1.6,
-                    MidiToHz(chord[pluck[plucks]] + 12), 0.15, 9.0, 0.35);
+                    output, barStart + sixteenth * beat / 4.0, beat / 4.0 * 1.6,
+                    MidiToHz(chord[pluck[sixteenth]] + 12), 0.15, 9.0, 0.35);
             }
             for (int voice = 1; voice < chord.Length; voice++)
             {
@@ -204,9 +204,9 @@ public static class ProceduralAudio
             double time = n / (double)SampleRate;
             double phase = hz * time;
             double sine = Math.Sin(TwoPi * phase);
-            // Despite the saw parameter name, this is a sawtooth ranging from -1 to 1.
-            double tri = 2 * (phase - Math.Floor(phase + 0.5));
-            double value = sine * (1 - saw) + tri * saw;
+            // A sawtooth ranging from -1 to 1; saw sets how much of it is blended into the sine.
+            double sawtooth = 2 * (phase - Math.Floor(phase + 0.5));
+            double value = sine * (1 - saw) + sawtooth * saw;
             double envelope = Math.Exp(-decay * time) * Math.Min(1.0, time / attack);
             buffer[index] += (float)(value * envelope * gain);
         }
@@ -238,11 +238,11 @@ public static class ProceduralAudio
             state = state * 1664525 + 1013904223;
             double white = (state >> 8) / 16777216.0 * 2 - 1;
             // Differencing successive samples acts as a high-pass, making the noise bright.
-            double f1 = white - previous;
+            double bright = white - previous;
             previous = white;
             double time = n / (double)SampleRate;
             buffer[(start + n) % buffer.Length] +=
-                (float)(f1 * Math.Exp(-60 * time) * gain);
+                (float)(bright * Math.Exp(-60 * time) * gain);
         }
     }
 
