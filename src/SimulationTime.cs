@@ -26,7 +26,7 @@ public static class SimulationTime
         var absolute = System.Math.Abs(milliseconds);
         var minutes = absolute / 60000;
         var seconds = absolute / 1000 % 60;
-        var hundredths = absolute % 1000;
-        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2:00}.{3:000}", sign, minutes, seconds, hundredths);
+        var thousandths = absolute % 1000;
+        return string.Format(CultureInfo.InvariantCulture, "{0}{1}:{2:00}.{3:000}", sign, minutes, seconds, thousandths);
     }
 }
