@@ -79,7 +79,7 @@ public class ReplayHeader
     public string TrackHash = "";
     public string GameVersion = "";
     public string CarId = "";
-    public int SampleHz = 30;
+    public int SampleHz = ReplayTiming.DefaultSampleHz;
     public long FinalTimeMs;
     public List<long> CheckpointTimesMs = new();
 }

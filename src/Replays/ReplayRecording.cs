@@ -11,7 +11,7 @@ public class ReplayRecording
     private readonly ReplayData _replay = new();
     private long _nextFrame;
 
-    public ReplayRecording(string trackHash, string gameVersion, string carId, int sampleHz = 30)
+    public ReplayRecording(string trackHash, string gameVersion, string carId, int sampleHz = ReplayTiming.DefaultSampleHz)
     {
         _replay.Header.TrackHash = trackHash;
         _replay.Header.GameVersion = gameVersion;

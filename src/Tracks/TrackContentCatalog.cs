@@ -56,12 +56,12 @@ public class TrackContentCatalog : ITrackContentCatalog
             .AddProfile("road_standard")
             .AddProfile("road_noborder")
             .AddProfile("tube")
-            .AddProfile("none")
-            .AddObjectType(new TrackObjectTypeInfo("start", isUnique: true, allowsSplineAnchor: true,
+            .AddProfile(TrackIds.ProfileNone)
+            .AddObjectType(new TrackObjectTypeInfo(TrackIds.ObjectStart, isUnique: true, allowsSplineAnchor: true,
                                                    allowsWorldAnchor: false))
-            .AddObjectType(new TrackObjectTypeInfo("finish", isUnique: true, allowsSplineAnchor: true,
+            .AddObjectType(new TrackObjectTypeInfo(TrackIds.ObjectFinish, isUnique: true, allowsSplineAnchor: true,
                                                    allowsWorldAnchor: false))
-            .AddObjectType(new TrackObjectTypeInfo("checkpoint", isUnique: false, allowsSplineAnchor: true,
+            .AddObjectType(new TrackObjectTypeInfo(TrackIds.ObjectCheckpoint, isUnique: false, allowsSplineAnchor: true,
                                                    allowsWorldAnchor: false))
             .AddObjectType(new TrackObjectTypeInfo("boost_pad", isUnique: false, allowsSplineAnchor: true,
                                                    allowsWorldAnchor: false))

@@ -209,7 +209,7 @@ public class KnotData
     /// <c>road_standard</c> knots. Knots with no outgoing segment ignore it.
     /// </summary>
     [JsonProperty("profile", Order = 5)]
-    public string Profile = "none";
+    public string Profile = TrackIds.ProfileNone;
 
     /// <summary>Road width in meters; unused for closed profiles.</summary>
     [JsonProperty("width", Order = 6)]

@@ -108,10 +108,10 @@ namespace Game.Core.Tracks
 
             // Clamped so a version past the integer range is still reported as newer or invalid
             // instead of overflowing; the messages show the number as written.
-            var version = (int)Math.Clamp((double)token, 0, 3);
-            if (version > 2)
+            var version = (int)Math.Clamp((double)token, 0, TrackData.CurrentFormatVersion + 1);
+            if (version > TrackData.CurrentFormatVersion)
             {
-                throw new TrackFormatException($"Track format {token} is newer than this game supports (2).");
+                throw new TrackFormatException($"Track format {token} is newer than this game supports ({TrackData.CurrentFormatVersion}).");
             }
 
             if (version < 1)
@@ -122,7 +122,7 @@ namespace Game.Core.Tracks
             // Applying the migrations in order brings any supported version up to the
             // current one, so a file from any past release loads without a cascade
             // of special cases elsewhere.
-            while (version < 2)
+            while (version < TrackData.CurrentFormatVersion)
             {
                 // A gap in the migration table is reported rather than skipped, so a version is
                 // never advanced without its step.

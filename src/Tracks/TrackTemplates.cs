@@ -63,7 +63,7 @@ namespace Game.Core.Tracks
             spline.Knots.Add(new KnotData
             {
                 Id = "k3",
-                Position = new Float3(0, DefaultRoadHeight, 240),
+                Position = new Float3(0, DefaultRoadHeight, 2 * DefaultSegmentLength),
                 TangentIn = forward * -1, TangentOut = forward,
                 Profile = DefaultProfile, Width = DefaultWidth,
             });
@@ -72,13 +72,13 @@ namespace Game.Core.Tracks
             track.Objects.Add(new TrackObjectData
             {
                 Id = "start_1",
-                Type = "start",
+                Type = TrackIds.ObjectStart,
                 Anchor = AnchorData.OnSpline("main", "k1", 0.15f, new Float2(0, 0)),
             });
             track.Objects.Add(new TrackObjectData
             {
                 Id = "finish_1",
-                Type = "finish",
+                Type = TrackIds.ObjectFinish,
                 Anchor = AnchorData.OnSpline("main", "k2", 0.85f, new Float2(0, 0)),
             });
             return track;

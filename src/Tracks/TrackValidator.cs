@@ -78,10 +78,10 @@ namespace Game.Core.Tracks
             limits = limits ?? TrackLimits.Default;
             var result = new ValidationResult();
 
-            if (track.FormatVersion != 2)
+            if (track.FormatVersion != TrackData.CurrentFormatVersion)
             {
                 result.Error(ValidationCode.UnsupportedFormatVersion, "formatVersion",
-                    $"Format version {track.FormatVersion} is not 2.");
+                    $"Format version {track.FormatVersion} is not {TrackData.CurrentFormatVersion}.");
             }
 
             ValidateMeta(track, limits, result);
@@ -204,7 +204,7 @@ namespace Game.Core.Tracks
                 var next = spline.Knots[nextIndex];
 
                 // The gap has no road, so its shape is irrelevant and the warnings do not apply.
-                if (knot.Profile == "none")
+                if (knot.Profile == TrackIds.ProfileNone)
                 {
                     continue;
                 }
@@ -265,7 +265,7 @@ namespace Game.Core.Tracks
                     uniqueCounts[obj.Type] = count + 1;
                 }
 
-                if (obj.Type == "checkpoint")
+                if (obj.Type == TrackIds.ObjectCheckpoint)
                 {
                     if (obj.Order == null)
                     {
@@ -282,12 +282,12 @@ namespace Game.Core.Tracks
                 ValidateAnchor(track, obj.Anchor, info, typeKnown, path + ".anchor", limits, result);
             }
 
-            CheckUniqueCount(uniqueCounts, "start", ValidationCode.MissingStart, ValidationCode.MultipleStarts, result);
-            CheckUniqueCount(uniqueCounts, "finish", ValidationCode.MissingFinish, ValidationCode.MultipleFinishes, result);
+            CheckUniqueCount(uniqueCounts, TrackIds.ObjectStart, ValidationCode.MissingStart, ValidationCode.MultipleStarts, result);
+            CheckUniqueCount(uniqueCounts, TrackIds.ObjectFinish, ValidationCode.MissingFinish, ValidationCode.MultipleFinishes, result);
 
             foreach (var kv in uniqueCounts)
             {
-                if (kv.Key != "start" && kv.Key != "finish" && kv.Value > 1)
+                if (kv.Key != TrackIds.ObjectStart && kv.Key != TrackIds.ObjectFinish && kv.Value > 1)
                 {
                     result.Error(ValidationCode.DuplicateUniqueObject, "objects", $"Only one '{kv.Key}' is allowed.");
                 }
