@@ -60,7 +60,7 @@ public class RaceSession
     public int NextCheckpoint => LastCheckpoint + 1;
     public bool AllCheckpointsPassed => LastCheckpoint >= CheckpointCount;
     public IReadOnlyList<long> SplitTimesMs => _splits;
-    public long? FinalTimeMs => Phase == RacePhase.Finished ? TimeMs : (long?)null;
+    public long? FinalTimeMs => Phase == RacePhase.Finished ? TimeMs : null;
 
     /// <summary>Seconds to display during countdown.</summary>
     public int CountdownSecondsShown =>

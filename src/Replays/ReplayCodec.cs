@@ -57,7 +57,7 @@ public static class QuaternionCompression
         for (var i = 0; i < 4; i++)
         {
             if (i == largest) continue;
-            var v = (packed >> shift & MaxValue);
+            var v = packed >> shift & MaxValue;
             shift -= Bits;
             comp[i] = ((float)v / Steps) * 2f * Range - Range;
             known += comp[i] * comp[i];

@@ -253,8 +253,7 @@ namespace Game.Core.Tracks
                     result.Error(ValidationCode.DuplicateObjectId, path, $"Object id '{obj.Id}' is used more than once.");
                 }
 
-                TrackObjectTypeInfo info;
-                var typeKnown = catalog.TryGetObjectType(obj.Type, out info);
+                var typeKnown = catalog.TryGetObjectType(obj.Type, out var info);
                 if (!typeKnown)
                 {
                     result.Error(ValidationCode.UnknownObjectType, path + ".type", $"Unknown object type '{obj.Type}'.");

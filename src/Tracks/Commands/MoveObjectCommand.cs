@@ -13,7 +13,7 @@ public class MoveObjectCommand : IMergeableTrackCommand
     public MoveObjectCommand(string objectId, AnchorData newAnchor)
     {
         _objectId = objectId;
-        _newAnchor = (newAnchor?.Clone()) ?? throw new TrackCommandException("Anchor is null.");
+        _newAnchor = newAnchor?.Clone() ?? throw new TrackCommandException("Anchor is null.");
     }
 
     public string Description => $"Move object {_objectId}";
